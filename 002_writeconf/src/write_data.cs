@@ -184,7 +184,8 @@ namespace write_conf
             var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
             fSecurity.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.ReadAndExecute, AccessControlType.Allow));
-            File.SetAccessControl(_TargetDir, fSecurity);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                File.SetAccessControl(_TargetDir, fSecurity);
         }
 
         private void _RemoveConfig()

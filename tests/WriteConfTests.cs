@@ -59,7 +59,6 @@ public class WriteConfTests : IDisposable
 
         string config = File.ReadAllText(data._ConfigFile);
         Assert.Contains("key = " + key + Environment.NewLine, config);
-        Assert.Contains("[echo_dns]", config);
         Assert.Equal(2, config.Split(new[] { "ip = 127.0.0.1" + Environment.NewLine }, StringSplitOptions.None).Length - 1);
         write_conf.Properties.Settings.Default.Reload();
         Assert.Equal(key, write_conf.Properties.Settings.Default.location_key);

@@ -103,24 +103,14 @@ public class WriteConfTests : IDisposable
         Assert.True(File.Exists(data._ConfigFile));
     }
 
-    [Fact]
-    public void Wide_check_fails_and_rolls_back_when_nothing_answers()
-    {
-        var data = installer("KEY", "127.0.0.1", "1", "1");
-
-        Exception error = install(data);
-
-        Assert.IsType<ArgumentException>(error);
-        Assert.Contains(support, error.Message);
-        Assert.False(Directory.Exists(folder));
-    }
-
+    // With nothing listening on port 80, the wide check fails after a passing local check.
     [Theory]
-    [InlineData("")]
-    [InlineData("nohost.invalid")]
-    public void Local_check_fails_and_rolls_back_on_an_empty_or_unresolvable_wtc_ip(string wtc_ip)
+    [InlineData("", null)]
+    [InlineData("nohost.invalid", null)]
+    [InlineData("127.0.0.1", "1")]
+    public void A_failed_check_throws_with_the_support_address_and_rolls_back(string wtc_ip, string check_wide)
     {
-        Exception error = install(installer("KEY", wtc_ip, "1", null));
+        Exception error = install(installer("KEY", wtc_ip, "1", check_wide));
 
         Assert.IsType<ArgumentException>(error);
         Assert.Contains(support, error.Message);

@@ -74,8 +74,10 @@ public class WriteConfTests : IDisposable
         Assert.Contains("ip = 127.0.0.1" + Environment.NewLine + "port = 8080", File.ReadAllText(data._ConfigFile));
     }
 
-    [Fact]
-    public async System.Threading.Tasks.Task Wide_check_sends_HEAD_to_login_php()
+    [Theory]
+    [InlineData("1")]
+    [InlineData("0")]
+    public async System.Threading.Tasks.Task Wide_check_sends_HEAD_to_login_php(string check_local)
     {
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:80/");
@@ -87,7 +89,7 @@ public class WriteConfTests : IDisposable
             request = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath;
             context.Response.Close();
         });
-        var data = installer("KEY", "127.0.0.1", "1", "1");
+        var data = installer("KEY", "127.0.0.1", check_local, "1");
 
         try
         {

@@ -78,6 +78,9 @@ namespace addSchTask
                 // add new task
                 _ts.RootFolder.RegisterTaskDefinition(@"wt_ipagent", _task_definition);
             }
+
+            // release the task scheduler connection
+            _ts.Dispose();
         }
 
         public override void Rollback(IDictionary savedState)
@@ -114,9 +117,11 @@ namespace addSchTask
                     { }
                     // Task names are unique within a folder, so the search stops after the first
                     // match.
+                    _ts.Dispose();
                     return;
                 }
             }
+            _ts.Dispose();
         }
 
         protected override void Dispose(bool disposing)

@@ -94,7 +94,7 @@ namespace write_conf
 
         /// <summary>
         /// This uses wtc_network_ip, which only check_network fills. When the local check is off,
-        /// the URL has no host and the request fails.
+        /// the wtc_ip parameter is used as given.
         /// </summary>
         public bool check_cloud()
         {
@@ -105,7 +105,7 @@ namespace write_conf
                 System.Net.ServicePointManager.Expect100Continue = true;
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                WebRequest request = WebRequest.Create("http://"+wtc_network_ip+"/login.php");
+                WebRequest request = WebRequest.Create("http://"+(wtc_network_ip ?? host_or_ip)+"/login.php");
                 request.Method = "HEAD";
 
                 request.Credentials = CredentialCache.DefaultCredentials;

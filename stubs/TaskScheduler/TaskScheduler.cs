@@ -9,8 +9,13 @@ using System.Linq;
 
 namespace Microsoft.Win32.TaskScheduler
 {
-    public class TaskService
+    public class TaskService : IDisposable
     {
+        // The files hold no open connection, so there is nothing to release.
+        public void Dispose()
+        {
+        }
+
         public TaskFolder RootFolder
         {
             get { return new TaskFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Tasks")); }

@@ -24,8 +24,7 @@ namespace addSchTask
 
             // initialize variables
             bool _install = true;
-            // Must match the name registered below and the one in _Unregister, or the existence
-            // check and the removal will miss the task.
+            // Must match the one in _Unregister, or the removal will miss the task.
             string _task_name = "wt_ipagent";
             // ipagent.exe is expected in the same folder as this installer assembly; the task
             // action path is built from it.
@@ -76,7 +75,7 @@ namespace addSchTask
                 _task_definition.Actions.Add(new ExecAction(_service_path + "\\ipagent.exe", null, null));
 
                 // add new task
-                _ts.RootFolder.RegisterTaskDefinition(@"wt_ipagent", _task_definition);
+                _ts.RootFolder.RegisterTaskDefinition(_task_name, _task_definition);
             }
 
             // release the task scheduler connection
@@ -111,7 +110,7 @@ namespace addSchTask
                     {
                         // Any failure to delete is ignored so that uninstall or rollback still
                         // completes.
-                        _ts.RootFolder.DeleteTask(@_task_name, true);
+                        _ts.RootFolder.DeleteTask(_task_name, true);
                     }
                     catch (Exception)
                     { }

@@ -148,8 +148,8 @@ namespace write_conf
             catch(Exception) { }
             
 
-            string path = "\n\nContact CalriVo Cloud Support for assistance at: http://support.filtercloud.example";
-            throw new ArgumentException(msg + path);
+            string support_contact = "\n\nContact CalriVo Cloud Support for assistance at: http://support.filtercloud.example";
+            throw new ArgumentException(msg + support_contact);
         }
 
         private void _WriteConfig()

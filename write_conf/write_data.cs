@@ -56,8 +56,7 @@ namespace write_conf
 
                 // A literal address is used as is, and DNS is skipped. Only a parse failure stores
                 // the host for lookup.
-                IPAddress ip = IPAddress.Parse(host);
-                wtc_network_ip = ip.ToString();
+                wtc_network_ip = IPAddress.Parse(host).ToString();
                 ret = true;
             }
             catch (Exception)
